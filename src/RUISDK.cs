@@ -28,17 +28,17 @@ namespace RUISDK_5_6_0
         private static extern IntPtr GetProcAddress(IntPtr libraryHandle, string procedureName);
 
         /// <summary>
-        /// The Linux imports come from libdl.so. They are only called when RuntimeInformation
+        /// The Linux imports come from libdl.so.2. They are only called when RuntimeInformation
         /// reports Linux, and P/Invoke resolves a library on first call, so other platforms never
         /// look for it.
         /// </summary>
-        [DllImport("libdl.so")] // Linux
+        [DllImport("libdl.so.2")] // Linux
         internal static extern IntPtr dlopen(string filename, int flags);
 
-        [DllImport("libdl.so")]
+        [DllImport("libdl.so.2")]
         internal static extern IntPtr dlsym(IntPtr handle, string symbol);
 
-        [DllImport("libdl.so")]
+        [DllImport("libdl.so.2")]
         internal static extern IntPtr dlclose(IntPtr libraryHandle);
 
         /// <summary>
@@ -274,6 +274,22 @@ namespace RUISDK_5_6_0
             IntPtr sdk,
             RUIExceptionEventPrivate exceptionData,
             IntPtr sessionID);
+
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private delegate void RUIReachOutHandlerDelegate(
+            IntPtr arg,
+            IntPtr width,
+            IntPtr height,
+            int position,
+            IntPtr message);
+
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private delegate void RUIReachOutCloserDelegate(
+            IntPtr arg);
+
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private delegate int RUIReachOutGetReadyForNextDelegate(
+            IntPtr arg);
 
         /// <summary>
         /// Handle from LoadLibrary or dlopen, kept so Dispose can release the library after the
@@ -1594,6 +1610,7 @@ namespace RUISDK_5_6_0
 
         private void CloseLinuxSpecificDLL(IntPtr libraryHandle)
         {
+            dlclose(libraryHandle);
         }
 
         /// <summary>
@@ -1877,6 +1894,7 @@ namespace RUISDK_5_6_0
 
         private void CloseMacSpecificDLL(IntPtr libraryHandle)
         {
+            dlclose_(libraryHandle);
         }
 
         /// <summary>
