@@ -39,7 +39,7 @@ typedef struct {
     unsigned shimTypeID;
     int registerDefaultGraphicalReachOutHandler;
     int state;
-    char *configFilePath, *productID, *appName, *serverURL, *clientID;
+    char *configFile, *productID, *appName, *serverURL, *clientID;
     int protocol, multiSessionEnabled, reachOutOnAutoSync, optedOut;
     char *proxyAddress;
     unsigned short proxyPort;
@@ -325,7 +325,7 @@ RUIInstance *ruiCreateInstance(unsigned shimTypeID, int registerDefaultGraphical
 
 int ruiDestroyInstance(RUIInstance *r)
 {
-    char **strings[] = {&r->configFilePath, &r->productID, &r->appName, &r->serverURL, &r->clientID,
+    char **strings[] = {&r->configFile, &r->productID, &r->appName, &r->serverURL, &r->clientID,
                         &r->proxyAddress, &r->productEdition, &r->productLanguage, &r->productVersion,
                         &r->productBuildNum};
     List *lists[] = {&r->propertyValues, &r->sessions, &r->records, &r->messages};
@@ -372,7 +372,7 @@ int ruiCreateConfig(RUIInstance *r, const char *configFilePath, const char *prod
                     const char *serverURL, int protocol, const char *aesKeyHex, int multiSessionEnabled,
                     int reachOutOnAutoSync)
 {
-    char *path, *line = NULL;
+    char *line = NULL;
     size_t capacity = 0;
     FILE *f;
     if (r->state != RUI_STATE_CREATED)
@@ -381,16 +381,14 @@ int ruiCreateConfig(RUIInstance *r, const char *configFilePath, const char *prod
         !is_folder(configFilePath) || aesKeyHex == NULL || strlen(aesKeyHex) != 32 ||
         strspn(aesKeyHex, "0123456789abcdefABCDEF") != 32)
         return RUI_RESULT_INVALID_PARAMETER;
-    set_string(&r->configFilePath, configFilePath);
     set_string(&r->productID, productID);
     set_string(&r->appName, appName);
     set_string(&r->serverURL, serverURL);
     r->protocol = protocol;
     r->multiSessionEnabled = multiSessionEnabled;
     r->reachOutOnAutoSync = reachOutOnAutoSync;
-    path = format("%s/%s.cfg", configFilePath, productID);
-    f = fopen(path, "r");
-    free(path);
+    r->configFile = format("%s/%s.cfg", configFilePath, productID);
+    f = fopen(r->configFile, "r");
     if (f != NULL) {
         if (getline(&line, &capacity, f) > 0) {
             line[strcspn(line, "\r\n")] = '\0';
@@ -489,7 +487,6 @@ int ruiStartSDK(RUIInstance *r)
 {
     unsigned char bytes[8];
     char clientID[17];
-    char *path;
     size_t i;
     FILE *f;
     if (r->state != RUI_STATE_CONFIGURED)
@@ -505,9 +502,7 @@ int ruiStartSDK(RUIInstance *r)
         for (i = 0; i < sizeof bytes; i++)
             snprintf(clientID + 2 * i, 3, "%02x", bytes[i]);
         set_string(&r->clientID, clientID);
-        path = format("%s/%s.cfg", r->configFilePath, r->productID);
-        f = fopen(path, "w");
-        free(path);
+        f = fopen(r->configFile, "w");
         if (f != NULL) {
             fprintf(f, "%s\n", clientID);
             fclose(f);
@@ -554,12 +549,13 @@ int ruiStartSession(RUIInstance *r, const char *sessionID)
 
 int ruiStopSession(RUIInstance *r, const char *sessionID)
 {
+    size_t i = list_find(&r->sessions, sessionID);
     int result = check_running(r);
     if (result != RUI_RESULT_SUCCESS)
         return result;
-    if (!is_open(r, sessionID))
+    if (i == r->sessions.count)
         return RUI_RESULT_INVALID_SESSION;
-    free(list_take(&r->sessions, list_find(&r->sessions, sessionID)));
+    free(list_take(&r->sessions, i));
     queue(r, (const char *[]){"session-stop", sessionID}, 2);
     return RUI_RESULT_SUCCESS;
 }
