@@ -515,7 +515,8 @@ namespace RUISDK_5_6_0
          /// which is the form the native string parameters take. GetBytes never writes the extra
          /// byte, so it keeps the zero the new array starts with. Example: "né" is 3 UTF-8 bytes,
          /// so 4 bytes are allocated. The block is released only by the finalizer; the class has no
-         /// explicit free. Encoding.UTF8.GetByteCount throws ArgumentNullException on null, which
+         /// explicit free, so callers hold each one with GC.KeepAlive until the native call has
+         /// returned. Encoding.UTF8.GetByteCount throws ArgumentNullException on null, which
          /// is why callers replace null with "" before constructing one.
          /// </summary>
          public class StringToPtrUtf8
@@ -598,6 +599,9 @@ namespace RUISDK_5_6_0
             StringToPtrUtf8 anObj = new StringToPtrUtf8(appName);
             StringToPtrUtf8 surlObj = new StringToPtrUtf8(serverURL);
             RUIResult result = (RUIResult)ruiCreateConfigI(sdk, cfpObj.GetPtrUtf8(), productID, anObj.GetPtrUtf8(), surlObj.GetPtrUtf8(), protocol, aesKeyHex, multiSessionEnabled, reachOutOnAutoSync);
+            GC.KeepAlive(cfpObj);
+            GC.KeepAlive(anObj);
+            GC.KeepAlive(surlObj);
             return result;
         }
 
@@ -614,6 +618,9 @@ namespace RUISDK_5_6_0
             StringToPtrUtf8 userNameObj = new StringToPtrUtf8(username);
             StringToPtrUtf8 passWordObj = new StringToPtrUtf8(password);
             RUIResult result = (RUIResult)ruiSetProxyI(sdk, addObj.GetPtrUtf8(), port, userNameObj.GetPtrUtf8(), passWordObj.GetPtrUtf8());
+            GC.KeepAlive(addObj);
+            GC.KeepAlive(userNameObj);
+            GC.KeepAlive(passWordObj);
             return result;
         }
 
@@ -643,6 +650,10 @@ namespace RUISDK_5_6_0
             StringToPtrUtf8 versionObj = new StringToPtrUtf8(productVersion);
             StringToPtrUtf8 buildObj = new StringToPtrUtf8(productBuildNum);
             RUIResult result = (RUIResult)ruiSetProductDataI(sdk, edObj.GetPtrUtf8(), langObj.GetPtrUtf8(), versionObj.GetPtrUtf8(), buildObj.GetPtrUtf8());
+            GC.KeepAlive(edObj);
+            GC.KeepAlive(langObj);
+            GC.KeepAlive(versionObj);
+            GC.KeepAlive(buildObj);
             return result;
         }
 
@@ -652,6 +663,7 @@ namespace RUISDK_5_6_0
             if (productEdition == null) {productEdition = "";}
             StringToPtrUtf8 edObj = new StringToPtrUtf8(productEdition);
             RUIResult result = (RUIResult)ruiSetProductEditionI(sdk, edObj.GetPtrUtf8());
+            GC.KeepAlive(edObj);
             return result;
         }
 
@@ -661,6 +673,7 @@ namespace RUISDK_5_6_0
             if (productLanguage == null) {productLanguage = "";}
             StringToPtrUtf8 langObj = new StringToPtrUtf8(productLanguage);
             RUIResult result = (RUIResult)ruiSetProductLanguageI(sdk, langObj.GetPtrUtf8());
+            GC.KeepAlive(langObj);
             return result;
         }
 
@@ -670,6 +683,7 @@ namespace RUISDK_5_6_0
             if (productVersion == null) {productVersion = "";}
             StringToPtrUtf8 versionObj = new StringToPtrUtf8(productVersion);
             RUIResult result = (RUIResult)ruiSetProductVersionI(sdk, versionObj.GetPtrUtf8());
+            GC.KeepAlive(versionObj);
             return result;
         }
 
@@ -679,6 +693,7 @@ namespace RUISDK_5_6_0
             if (productBuildNum == null) {productBuildNum = "";}
             StringToPtrUtf8 buildObj = new StringToPtrUtf8(productBuildNum);
             RUIResult result = (RUIResult)ruiSetProductBuildNumberI(sdk, buildObj.GetPtrUtf8());
+            GC.KeepAlive(buildObj);
             return result;
         }
 
@@ -697,6 +712,7 @@ namespace RUISDK_5_6_0
             if (sessionID == null) {sessionID = "";}
             StringToPtrUtf8 sessObj = new StringToPtrUtf8(sessionID);
             RUIResult result = (RUIResult)ruiSetLicenseDataI(sdk, keyType, keyExpired, keyActivated, keyBlocked, keyAllowed, sessObj.GetPtrUtf8());
+            GC.KeepAlive(sessObj);
             return result;
         }
 
@@ -710,6 +726,7 @@ namespace RUISDK_5_6_0
             if (customValue == null) {customValue = "";}
             StringToPtrUtf8 custVObj = new StringToPtrUtf8(customValue);
             RUIResult result = (RUIResult)ruiSetCustomPropertyI(sdk, customPropertyID, custVObj.GetPtrUtf8());
+            GC.KeepAlive(custVObj);
             return result;
         }
 
@@ -739,6 +756,7 @@ namespace RUISDK_5_6_0
             if (sessionID == null) {sessionID = "";}
             StringToPtrUtf8 sessObj = new StringToPtrUtf8(sessionID);
             RUIResult result = (RUIResult)ruiStartSessionI(sdk, sessObj.GetPtrUtf8());
+            GC.KeepAlive(sessObj);
             return result;
         }
 
@@ -750,6 +768,7 @@ namespace RUISDK_5_6_0
             if (sessionID == null) {sessionID = "";}
             StringToPtrUtf8 sessObj = new StringToPtrUtf8(sessionID);
             RUIResult result = (RUIResult)ruiStopSessionI(sdk, sessObj.GetPtrUtf8());
+            GC.KeepAlive(sessObj);
             return result;
         }
         /// <summary>
@@ -776,12 +795,15 @@ namespace RUISDK_5_6_0
              if (sessionID == null) {sessionID = "";}
              
             RUIExceptionEventPrivate exData;
-            exData.className = (new StringToPtrUtf8(exceptionData.className)).GetPtrUtf8();
-            exData.methodName = (new StringToPtrUtf8(exceptionData.methodName)).GetPtrUtf8();
-            exData.exceptionMessage = (new StringToPtrUtf8(exceptionData.exceptionMessage)).GetPtrUtf8();
-            exData.stackTrace = (new StringToPtrUtf8(exceptionData.stackTrace)).GetPtrUtf8();
+            StringToPtrUtf8[] fieldObjs = new StringToPtrUtf8[4];
+            exData.className = (fieldObjs[0] = new StringToPtrUtf8(exceptionData.className)).GetPtrUtf8();
+            exData.methodName = (fieldObjs[1] = new StringToPtrUtf8(exceptionData.methodName)).GetPtrUtf8();
+            exData.exceptionMessage = (fieldObjs[2] = new StringToPtrUtf8(exceptionData.exceptionMessage)).GetPtrUtf8();
+            exData.stackTrace = (fieldObjs[3] = new StringToPtrUtf8(exceptionData.stackTrace)).GetPtrUtf8();
             StringToPtrUtf8 sessObj = new StringToPtrUtf8(sessionID);
             RUIResult result = (RUIResult)ruiTrackExceptionI(sdk, exData, sessObj.GetPtrUtf8());
+            GC.KeepAlive(fieldObjs);
+            GC.KeepAlive(sessObj);
             return result;
         }
 
@@ -798,6 +820,9 @@ namespace RUISDK_5_6_0
             StringToPtrUtf8 nameObj = new StringToPtrUtf8(eventName);
             StringToPtrUtf8 sessObj = new StringToPtrUtf8(sessionID);
             RUIResult result = (RUIResult)ruiTrackEventI(sdk, catObj.GetPtrUtf8(), nameObj.GetPtrUtf8(), sessObj.GetPtrUtf8());
+            GC.KeepAlive(catObj);
+            GC.KeepAlive(nameObj);
+            GC.KeepAlive(sessObj);
             return result;
         }
 
@@ -815,6 +840,9 @@ namespace RUISDK_5_6_0
             StringToPtrUtf8 nameObj = new StringToPtrUtf8(eventName);
             StringToPtrUtf8 sessObj = new StringToPtrUtf8(sessionID);
             RUIResult result = (RUIResult)ruiTrackEventNumericI(sdk, catObj.GetPtrUtf8(), nameObj.GetPtrUtf8(), customValue, sessObj.GetPtrUtf8());
+            GC.KeepAlive(catObj);
+            GC.KeepAlive(nameObj);
+            GC.KeepAlive(sessObj);
             return result;
         }
 
@@ -833,6 +861,10 @@ namespace RUISDK_5_6_0
             StringToPtrUtf8 sessObj = new StringToPtrUtf8(sessionID);
             StringToPtrUtf8 custVObj = new StringToPtrUtf8(customValue);
             RUIResult result = (RUIResult)ruiTrackEventTextI(sdk, catObj.GetPtrUtf8(), nameObj.GetPtrUtf8(), custVObj.GetPtrUtf8(), sessObj.GetPtrUtf8());
+            GC.KeepAlive(catObj);
+            GC.KeepAlive(nameObj);
+            GC.KeepAlive(custVObj);
+            GC.KeepAlive(sessObj);
             return result;
         }
 
@@ -862,13 +894,14 @@ namespace RUISDK_5_6_0
             if (eventName == null) {eventName = "";}
             if (sessionID == null) {sessionID = "";}
             RUINameValuePairPrivate[] priv = new RUINameValuePairPrivate[customValues.Count];
+            StringToPtrUtf8[] pairObjs = new StringToPtrUtf8[2 * customValues.Count];
             uint numValues;
 
             for (int i = 0; i < customValues.Count; i++)
             {
                 RUINameValuePairPrivate rist;
-                rist.name = (new StringToPtrUtf8(customValues[i].name)).GetPtrUtf8();
-                rist.value = (new StringToPtrUtf8(customValues[i].value)).GetPtrUtf8();
+                rist.name = (pairObjs[2 * i] = new StringToPtrUtf8(customValues[i].name)).GetPtrUtf8();
+                rist.value = (pairObjs[2 * i + 1] = new StringToPtrUtf8(customValues[i].value)).GetPtrUtf8();
                 priv[i] = rist;
             }
             // Count is never negative, so the cast to uint keeps its value.
@@ -877,6 +910,10 @@ namespace RUISDK_5_6_0
             StringToPtrUtf8 nameObj = new StringToPtrUtf8(eventName);
             StringToPtrUtf8 sessObj = new StringToPtrUtf8(sessionID);
             RUIResult result = (RUIResult)ruiTrackEventCustomI(sdk, catObj.GetPtrUtf8(), nameObj.GetPtrUtf8(), priv, numValues, sessObj.GetPtrUtf8());
+            GC.KeepAlive(pairObjs);
+            GC.KeepAlive(catObj);
+            GC.KeepAlive(nameObj);
+            GC.KeepAlive(sessObj);
             return result;
         }
 
@@ -949,6 +986,7 @@ namespace RUISDK_5_6_0
             IntPtr licPtrUtf8 = IntPtr.Zero;
             StringToPtrUtf8 licenseKeyObj = new StringToPtrUtf8(licenseKey);
             RUIResult result = (RUIResult)ruiCheckLicenseKeyI(sdk, licenseKeyObj.GetPtrUtf8(), out licPtrUtf8);
+            GC.KeepAlive(licenseKeyObj);
             if (result != RUIResult.RUI_RESULT_SUCCESS)
             {
                 ruiFreeI(licPtrUtf8);
@@ -989,6 +1027,8 @@ namespace RUISDK_5_6_0
             StringToPtrUtf8 newKeyObj = new StringToPtrUtf8(newKey);
             StringToPtrUtf8 sessObj = new StringToPtrUtf8(sessionID);
             RUIResult result = (RUIResult)ruiSetLicenseKeyI(sdk, newKeyObj.GetPtrUtf8(), out licPtr, sessObj.GetPtrUtf8());
+            GC.KeepAlive(newKeyObj);
+            GC.KeepAlive(sessObj);
             if (result != RUIResult.RUI_RESULT_SUCCESS)
             {
                 ruiFreeI(licPtr);

@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using Xunit;
 using static RUISDK_5_6_0.RUIResult;
 
@@ -67,6 +70,31 @@ namespace RUISDK_5_6_0.Tests
                     "custom\t\tcat\tnone",
                     "exception\t\tCls\tRun\tboom\tat Run",
                     "license\t\t3\t0\t1\t-1\t1" }, box.LastBatch()[2..]);
+            }
+        }
+
+        [Fact]
+        public void TrackingCalls_KeepTheirBuffers_WhileCollectionsRun()
+        {
+            using (Sandbox box = new Sandbox())
+            {
+                RUISDK sdk = box.Sdk;
+                box.Start();
+                List<RUINameValuePair> pairs = Enumerable.Range(0, 64).Select(i => new RUINameValuePair("name" + i, "value" + i)).ToList();
+                bool done = false;
+                Thread collector = new Thread(() => { while (!Volatile.Read(ref done)) { GC.Collect(); GC.WaitForPendingFinalizers(); } });
+                collector.Start();
+                for (int n = 0; n < 2000; n++)
+                {
+                    sdk.TrackEventCustom("cat", "custom", pairs);
+                    sdk.TrackException(new RUIExceptionEvent("Cls", "Run", "boom", "at Run"));
+                }
+                Volatile.Write(ref done, true);
+                collector.Join();
+                sdk.Sync(false);
+                string[] records = box.LastBatch()[2..];
+                Assert.Equal(4000, records.Length);
+                Assert.Equal(2, records.Distinct().Count());
             }
         }
 
