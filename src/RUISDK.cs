@@ -461,8 +461,9 @@ namespace RUISDK_5_6_0
         /// <summary>
         /// The native instance is destroyed before the library is released because
         /// ruiDestroyInstanceI points into that library. Releasing the library first would leave
-        /// that delegate pointing at unmapped code. Setting sdk to zero makes any later call skip
-        /// the whole block.
+        /// that delegate pointing at unmapped code. A library that loaded is released even when
+        /// the constructor threw before an instance existed. Once released, any later call returns
+        /// at the disposed check.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -475,7 +476,9 @@ namespace RUISDK_5_6_0
             {
                 ruiDestroyInstanceI(sdk);
                 sdk = IntPtr.Zero;
-
+            }
+            if (dllHandle.ToInt64() != 0)
+            {
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
                 {
                     CloseLinuxSpecificDLL(dllHandle);

@@ -38,6 +38,23 @@ namespace RUISDK_5_6_0.Tests
             RUISDKCreationException missing = Assert.Throws<RUISDKCreationException>(
                 () => new RUISDK(false, AppContext.BaseDirectory, "missing.so"));
             Assert.StartsWith("Could not find SDK DLL: ", missing.Message);
+
+            // A library without the exports is released once the half-built instance is finalized.
+            string folder = Path.Combine(Path.GetTempPath(), "ruisdk-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string other = "libSystem.IO.Compression.Native.so";
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), other), Path.Combine(folder, other));
+            try
+            {
+                Assert.StartsWith("Could not find function ", Assert.Throws<RUISDKCreationException>(() => new RUISDK(false, folder, other)).Message);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                Assert.DoesNotContain(folder, File.ReadAllText("/proc/self/maps"));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
     }
 
