@@ -789,13 +789,17 @@ namespace RUISDK_5_6_0
 
         /// <summary>
         /// Each exception field becomes its own UTF-8 buffer, and the record is passed by value. A
-        /// null sessionID is sent as "".
+        /// null field or sessionID is sent as "".
         /// </summary>
         public RUIResult TrackException(
             RUIExceptionEvent exceptionData,
             String sessionID="")
         {
              if (sessionID == null) {sessionID = "";}
+            if (exceptionData.className == null) {exceptionData.className = "";}
+            if (exceptionData.methodName == null) {exceptionData.methodName = "";}
+            if (exceptionData.exceptionMessage == null) {exceptionData.exceptionMessage = "";}
+            if (exceptionData.stackTrace == null) {exceptionData.stackTrace = "";}
              
             RUIExceptionEventPrivate exData;
             StringToPtrUtf8[] fieldObjs = new StringToPtrUtf8[4];
@@ -903,8 +907,8 @@ namespace RUISDK_5_6_0
             for (int i = 0; i < customValues.Count; i++)
             {
                 RUINameValuePairPrivate rist;
-                rist.name = (pairObjs[2 * i] = new StringToPtrUtf8(customValues[i].name)).GetPtrUtf8();
-                rist.value = (pairObjs[2 * i + 1] = new StringToPtrUtf8(customValues[i].value)).GetPtrUtf8();
+                rist.name = (pairObjs[2 * i] = new StringToPtrUtf8(customValues[i].name ?? "")).GetPtrUtf8();
+                rist.value = (pairObjs[2 * i + 1] = new StringToPtrUtf8(customValues[i].value ?? "")).GetPtrUtf8();
                 priv[i] = rist;
             }
             // Count is never negative, so the cast to uint keeps its value.
