@@ -508,7 +508,7 @@ namespace RUISDK_5_6_0
                 ruiFreeI(VersionStrPtrUtf8);
                 return "";
             }
-            string VersionStrUtf8 =  Marshal.PtrToStringAnsi(VersionStrPtrUtf8);
+            string VersionStrUtf8 =  PtrToStringUtf8(VersionStrPtrUtf8);
             ruiFreeI(VersionStrPtrUtf8);
             return VersionStrUtf8;
         }
@@ -565,7 +565,7 @@ namespace RUISDK_5_6_0
                 ruiFreeI(ClientIDStrPtrUtf8);
                 return "";
             }
-            string ClientIDStrUtf8 =  Marshal.PtrToStringAnsi(ClientIDStrPtrUtf8);
+            string ClientIDStrUtf8 =  PtrToStringUtf8(ClientIDStrPtrUtf8);
             ruiFreeI(ClientIDStrPtrUtf8);
             return ClientIDStrUtf8;
         }
