@@ -8,13 +8,20 @@ namespace RUISDK_5_6_0.Tests
 {
     public class LoadingTests
     {
+        /// <summary>Copies a library into a new temp folder and returns that folder.</summary>
+        private static string CopyToOwnFolder(string sourceFolder, string library)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "ruisdk-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.Copy(Path.Combine(sourceFolder, library), Path.Combine(folder, library));
+            return folder;
+        }
+
         [Fact]
         public void Constructor_BindsTheLibrary_AndDisposeReleasesIt()
         {
             // A private copy of the stand-in, so that its mapping belongs to this instance alone.
-            string folder = Path.Combine(Path.GetTempPath(), "ruisdk-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "libruisdk.so"), Path.Combine(folder, "libruisdk.so"));
+            string folder = CopyToOwnFolder(AppContext.BaseDirectory, "libruisdk.so");
             try
             {
                 RUISDK sdk = new RUISDK(false, folder, "libruisdk.so");
@@ -40,10 +47,8 @@ namespace RUISDK_5_6_0.Tests
             Assert.StartsWith("Could not find SDK DLL: ", missing.Message);
 
             // A library without the exports is released once the half-built instance is finalized.
-            string folder = Path.Combine(Path.GetTempPath(), "ruisdk-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
             string other = "libSystem.IO.Compression.Native.so";
-            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), other), Path.Combine(folder, other));
+            string folder = CopyToOwnFolder(Path.GetDirectoryName(typeof(object).Assembly.Location), other);
             try
             {
                 Assert.StartsWith("Could not find function ", Assert.Throws<RUISDKCreationException>(() => new RUISDK(false, folder, other)).Message);
