@@ -399,17 +399,17 @@ namespace RUISDK_5_6_0
         /// </summary>
         private void LoadOSSpecificLibrary(string effectiveDLLName, string sdkDLLPath, string sdkDLLName)
         {
-            String nullTerminatedSDKDLLPath = sdkDLLPath.Trim();
+            String trimmedSDKDLLPath = sdkDLLPath.Trim();
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {/*if using  Unity, set plugin import setting to CPU x86, even on x64bit system*/
                 if (IntPtr.Size == 8)
                 {
-                   effectiveDLLName = nullTerminatedSDKDLLPath + "/" +  sdkDLLName; //use this for .NET core unit tests
+                   effectiveDLLName = trimmedSDKDLLPath + "/" +  sdkDLLName; //use this for .NET core unit tests
                 }
                 else
                 {
 
-                    effectiveDLLName = nullTerminatedSDKDLLPath + "/" +  sdkDLLName; /* for Unity on 32 bit platform */
+                    effectiveDLLName = trimmedSDKDLLPath + "/" +  sdkDLLName; /* for Unity on 32 bit platform */
                 }
                 LoadDLLAndDelegatesForLinux(effectiveDLLName);
             }
@@ -417,12 +417,12 @@ namespace RUISDK_5_6_0
             {/*if using  Unity, set plugin import setting to CPU x86, even on x64bit system*/
                 if (IntPtr.Size == 8)
                 {
-                   effectiveDLLName = nullTerminatedSDKDLLPath + "/" +  sdkDLLName; //use this for .NET core unit tests
+                   effectiveDLLName = trimmedSDKDLLPath + "/" +  sdkDLLName; //use this for .NET core unit tests
                 }
                 else
                 {
 
-                    effectiveDLLName = nullTerminatedSDKDLLPath + "/" +  sdkDLLName; /* for Unity on 32 bit platform */
+                    effectiveDLLName = trimmedSDKDLLPath + "/" +  sdkDLLName; /* for Unity on 32 bit platform */
                 }
                 LoadDLLAndDelegatesForMac(effectiveDLLName);
             }
@@ -430,11 +430,11 @@ namespace RUISDK_5_6_0
             {
                 if (IntPtr.Size == 8)
                 {
-                  effectiveDLLName = nullTerminatedSDKDLLPath + "/" +  sdkDLLName; /* use this for .NET core unit tests */
+                  effectiveDLLName = trimmedSDKDLLPath + "/" +  sdkDLLName; /* use this for .NET core unit tests */
                 }
                 else
                 {
-                   effectiveDLLName = nullTerminatedSDKDLLPath + "/" +  sdkDLLName; /* for Unity on 32 bit platform */
+                   effectiveDLLName = trimmedSDKDLLPath + "/" +  sdkDLLName; /* for Unity on 32 bit platform */
                 }
                 LoadDLLAndDelegates(effectiveDLLName);
             }
@@ -906,10 +906,10 @@ namespace RUISDK_5_6_0
 
             for (int i = 0; i < customValues.Count; i++)
             {
-                RUINameValuePairPrivate rist;
-                rist.name = (pairObjs[2 * i] = new StringToPtrUtf8(customValues[i].name ?? "")).GetPtrUtf8();
-                rist.value = (pairObjs[2 * i + 1] = new StringToPtrUtf8(customValues[i].value ?? "")).GetPtrUtf8();
-                priv[i] = rist;
+                RUINameValuePairPrivate nativePair;
+                nativePair.name = (pairObjs[2 * i] = new StringToPtrUtf8(customValues[i].name ?? "")).GetPtrUtf8();
+                nativePair.value = (pairObjs[2 * i + 1] = new StringToPtrUtf8(customValues[i].value ?? "")).GetPtrUtf8();
+                priv[i] = nativePair;
             }
             // Count is never negative, so the cast to uint keeps its value.
             numValues = (uint) customValues.Count;
