@@ -368,9 +368,7 @@ namespace RUISDK_5_6_0
                 throw new ArgumentException(" sdkDLLPath is required");
             }
 
-             String dllToLoad = string.Empty;
-
-            LoadOSSpecificLibrary(dllToLoad,sdkDLLPath, sdkDLLName); //this loads the OS specific DLL.
+            LoadOSSpecificLibrary(sdkDLLPath, sdkDLLName); //this loads the OS specific DLL.
 
 
             sdk = ruiCreateInstanceI(2, registerDefaultGraphicalReachOutHandler);
@@ -393,12 +391,12 @@ namespace RUISDK_5_6_0
         /// <summary>
         /// Builds path + "/" + name on every supported platform and bitness, then binds the exports
         /// with that platform's loader. Example: path " /opt/sdk " and name "libsdk.so" give
-        /// "/opt/sdk/libsdk.so". effectiveDLLName is a by-value parameter, so the caller does not
-        /// see the joined path. Only Linux, macOS and Windows are handled; on any other platform
+        /// "/opt/sdk/libsdk.so". Only Linux, macOS and Windows are handled; on any other platform
         /// nothing is loaded.
         /// </summary>
-        private void LoadOSSpecificLibrary(string effectiveDLLName, string sdkDLLPath, string sdkDLLName)
+        private void LoadOSSpecificLibrary(string sdkDLLPath, string sdkDLLName)
         {
+            string effectiveDLLName;
             String trimmedSDKDLLPath = sdkDLLPath.Trim();
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {/*if using  Unity, set plugin import setting to CPU x86, even on x64bit system*/
@@ -583,8 +581,7 @@ namespace RUISDK_5_6_0
             IntPtr closerFuncPtr = Marshal.GetFunctionPointerForDelegate(closerDelegate);
             IntPtr getReadyForNextPtr = Marshal.GetFunctionPointerForDelegate(getReadyForNextDelegate);
 
-            RUIResult result = (RUIResult)ruiSetReachOutHandlerI(sdk, handlerFuncPtr, closerFuncPtr, getReadyForNextPtr,IntPtr.Zero);
-            return result;
+            return (RUIResult)ruiSetReachOutHandlerI(sdk, handlerFuncPtr, closerFuncPtr, getReadyForNextPtr,IntPtr.Zero);
         }
 
         /// <summary>
@@ -630,8 +627,7 @@ namespace RUISDK_5_6_0
         public RUIResult SetReachOutOnAutoSync(
             bool reachOutOnAutoSyncSetting)
         {
-            RUIResult result = (RUIResult)ruiSetReachOutOnAutoSyncI(sdk, reachOutOnAutoSyncSetting);
-            return result;
+            return (RUIResult)ruiSetReachOutOnAutoSyncI(sdk, reachOutOnAutoSyncSetting);
         }
 
         /// <summary>
